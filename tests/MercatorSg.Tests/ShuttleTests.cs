@@ -1,6 +1,5 @@
 using MercatorApi;
 using MercatorSocketSgNS;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -30,11 +29,11 @@ namespace MercatorSg.Tests
             {
                 client.ReceiveTimeout = 10000;
                 var stream = client.GetStream();
-                string error = Esc + "$" + Esc + "B1" + Esc + ".4Error !\u0003";
+                string head = Esc + "$" + Esc + "B1" + Esc + ".4", error = head + "Error !\u0003";
                 var exchanges = new[]
                 {
-                    new[] { "FF12345\r", Esc + "$" + Esc + "B1" + Esc + ".4Coffee 2,50 \u0080\u0003" },
-                    new[] { "A67890\r", Esc + "$" + Esc + "B1" + Esc + ".4Tea 1,80 \u0080\u0003" },
+                    new[] { "FF12345\r", head + "Coffee 2,50 \u0080\u0003" },
+                    new[] { "A67890\r", head + "Tea 1,80 \u0080\u0003" },
                     new[] { "A99999\r", error },
                     new[] { "12\r", error },
                 };
