@@ -112,6 +112,14 @@ namespace MercatorSocketSgNS
                     Log("Accepting connection from " + remoteIpEndPoint.ToString());
                 }
                 int iRx = theSockId.thisSocket.EndReceive(asyn);
+                // Zero bytes: the shuttle has closed the connection, so the socket is closed and
+                // no new receive is started.
+                if (iRx == 0)
+                {
+                    Log("Connection closed by the shuttle");
+                    theSockId.thisSocket.Close();
+                    return;
+                }
                 // The array is one longer than the received bytes, so the last slot stays zero;
                 // zero characters are skipped below.
                 char[] chars = new char[iRx + 1];

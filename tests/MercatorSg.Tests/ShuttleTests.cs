@@ -46,6 +46,10 @@ namespace MercatorSg.Tests
                     do label.Append((char)(b = stream.ReadByte())); while (b != 3);
                     Assert.Equal(exchange[1], label.ToString());
                 }
+                // The shuttle ends the connection: the link closes its side instead of receiving again.
+                client.Client.Shutdown(SocketShutdown.Send);
+                Assert.True(client.Client.Poll(10000000, SelectMode.SelectRead));
+                Assert.Equal(-1, stream.ReadByte());
             }
             shuttle.Stop();
         }
