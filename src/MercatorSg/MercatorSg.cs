@@ -75,6 +75,7 @@ namespace MercatorSg
                 if (p != "[MercatorGs]")
                 {
                     ox.Log("Bad format : " + InitFileName);
+                    sr.Close();
                     if (isService)
                         Stop();
                 }
@@ -87,6 +88,7 @@ namespace MercatorSg
                     if (!File.Exists(ox.rep_data + @"Mercator.connection"))
                     {
                         ox.Log("File not found : " + ox.rep_data + @"Mercator.connection");
+                        sr.Close();
                         if (isService)
                             Stop();
                     }

@@ -26,9 +26,6 @@ namespace MercatorSg.Tests
         // The shipped layout; the checksum line is never the licensed one.
         static string Start(bool isService, string ini = "[MercatorGs]\nmercator\n{stubs}\n127.0.0.1\n9100\ngetlabel\nno licence\n")
         {
-            // start() leaves the ini open when a check fails; its finalizer lets it go.
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
             string iniFile = Path.ChangeExtension(Exe, ".ini");
             if (ini == null) File.Delete(iniFile); else File.WriteAllText(iniFile, ini.Replace("{stubs}", Stubs).Replace("{bin}", AppDomain.CurrentDomain.BaseDirectory));
             File.Delete(LogFile);
