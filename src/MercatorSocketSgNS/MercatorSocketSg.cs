@@ -32,7 +32,7 @@ namespace MercatorSocketSgNS
         public void Log(string chaine)
         {
             if (isService)
-                Api.StrToFile(chaine + "\r\n", logFile, !chaine.Contains("Starting on"));
+                Api.StrToFile(chaine + "\r\n", logFile, !chaine.Contains("Starting service on"));
             else
                 Console.WriteLine(chaine);
         }
