@@ -207,6 +207,7 @@ namespace MercatorSocketSgNS
             catch (SocketException se)
             {
                 Log("Connection failed, is the shuttle running ?" + se.Message);
+                m_clientSocket.Close();
                 return;
             }
 
