@@ -124,8 +124,7 @@ namespace MercatorSocketSgNS
                 // zero characters are skipped below.
                 char[] chars = new char[iRx + 1];
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-                int charLen = d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
-                System.String szData = new System.String(chars);
+                d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
                 foreach (char c in chars)
                 {
                     switch ((int)c)
