@@ -27,7 +27,6 @@ namespace MercatorSocketSgNS
         private Socket m_clientSocket;
         private EndPoint remoteIpEndPoint = null;
         private AsyncCallback m_pfnCallBack;
-        private IAsyncResult m_result;
         private string barCodeBuffer = "";
         public void Log(string chaine)
         {
@@ -57,7 +56,7 @@ namespace MercatorSocketSgNS
                 }
                 SocketPacket theSocPkt = new SocketPacket();
                 theSocPkt.thisSocket = m_clientSocket;
-                m_result = m_clientSocket.BeginReceive(theSocPkt.dataBuffer,
+                m_clientSocket.BeginReceive(theSocPkt.dataBuffer,
                     0, theSocPkt.dataBuffer.Length,
                     SocketFlags.None,
                     m_pfnCallBack,
