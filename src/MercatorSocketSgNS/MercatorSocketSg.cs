@@ -191,8 +191,7 @@ namespace MercatorSocketSgNS
             {
                 m_clientSocket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 IPAddress ip = System.Net.IPAddress.Parse(gsIp);
-                int iPortNo = gsPort;
-                IPEndPoint ipEnd = new System.Net.IPEndPoint(ip, iPortNo);
+                IPEndPoint ipEnd = new System.Net.IPEndPoint(ip, gsPort);
                 // Blocking connect with no retry: if it fails, the failure is logged and no
                 // further connection is tried.
                 m_clientSocket.Connect(ipEnd);
@@ -206,7 +205,6 @@ namespace MercatorSocketSgNS
             {
                 Log("Connection failed, is the shuttle running ?" + se.Message);
                 m_clientSocket.Close();
-                return;
             }
 
         }
