@@ -95,7 +95,7 @@ namespace MercatorSocketSgNS
         {
             try
             {
-                SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
+                SocketPacket theSocPkt = (SocketPacket)asyn.AsyncState;
 
 
                 // Logs the peer only the first time or when its endpoint string changes, not on
@@ -103,27 +103,27 @@ namespace MercatorSocketSgNS
                 bool majIp = false;
                 if (remoteIpEndPoint == null)
                     majIp = true;
-                else if (theSockId.thisSocket.RemoteEndPoint.ToString() != remoteIpEndPoint.ToString())
+                else if (theSocPkt.thisSocket.RemoteEndPoint.ToString() != remoteIpEndPoint.ToString())
                     majIp = true;
                 if (majIp)
                 {
-                    remoteIpEndPoint = theSockId.thisSocket.RemoteEndPoint;
+                    remoteIpEndPoint = theSocPkt.thisSocket.RemoteEndPoint;
                     Log("Accepting connection from " + remoteIpEndPoint.ToString());
                 }
-                int iRx = theSockId.thisSocket.EndReceive(asyn);
+                int iRx = theSocPkt.thisSocket.EndReceive(asyn);
                 // Zero bytes: the shuttle has closed the connection, so the socket is closed and
                 // no new receive is started.
                 if (iRx == 0)
                 {
                     Log("Connection closed by the shuttle");
-                    theSockId.thisSocket.Close();
+                    theSocPkt.thisSocket.Close();
                     return;
                 }
                 // The array is one longer than the received bytes, so the last slot stays zero;
                 // zero characters are skipped below.
                 char[] chars = new char[iRx + 1];
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
-                d.GetChars(theSockId.dataBuffer, 0, iRx, chars, 0);
+                d.GetChars(theSocPkt.dataBuffer, 0, iRx, chars, 0);
                 foreach (char c in chars)
                 {
                     switch ((int)c)
